@@ -6,6 +6,12 @@ namespace BigWalk.Mimics;
 
 internal readonly record struct MimicState(uint Id, uint Model, Vector3 Position, float Yaw, float Bob);
 
+/// Survivors and caught players as the host last sent them.
+internal readonly record struct HuntRoster(bool RoundOver, uint[] Alive, uint[] Eliminated);
+
+/// Packet kinds, sent as one byte after the magic.
+internal enum Message : byte { Join, Welcome, State, Sample, Withdraw, Play, Stop }
+
 internal static class Wire {
     private const uint Magic = 0x344D5742; // "BWM4"
     /// <summary>
