@@ -10,7 +10,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace Steamworks;
 
-public enum EResult { k_EResultOK = 1, k_EResultFail = 2, k_EResultNoConnection = 3, k_EResultLimitExceeded = 25 }
+public enum EResult { k_EResultOK = 1, k_EResultNoConnection = 3, k_EResultLimitExceeded = 25 }
 
 public static class Constants {
     public const int k_nSteamNetworkingSend_UnreliableNoDelay = 5;
@@ -62,7 +62,7 @@ public static class SteamNetworkingMessages {
     private static readonly Dictionary<int, Queue<(ulong, byte[])>> Inbox = new();
 
     /// Each SteamID listens on its own loopback port.
-    public static int Port(ulong steamId) => 20000 + (int)(steamId % 10000);
+    private static int Port(ulong steamId) => 20000 + (int)(steamId % 10000);
 
     private static UdpClient Socket() {
         var self = SteamUser.GetSteamID().m_SteamID;

@@ -48,7 +48,6 @@ internal sealed class Example : IDisposable {
     /// Runs what was sent to its end and gives everything the game printed.
     internal string Finish() {
         _process.StandardInput.Close();
-        _process.WaitForExit(60_000);
         _process.WaitForExit();
         return Output;
     }

@@ -55,7 +55,6 @@ public class TwoGameTests {
             Assert.True(client.Saw("[screen] Mimic connection interrupted", 12, mark), client.Output);
             Assert.False(client.Saw("[screen] Mimic hunt connected", 4, mark), client.Output);
         } finally {
-            All(games, "quit");
             foreach (var game in games)
                 game.Dispose();
         }
@@ -89,6 +88,7 @@ public class TwoGameTests {
                 moved = MathF.Max(moved, MathF.Abs(Number(now, 1) - Number(start, 1)) + MathF.Abs(Number(now, 3) - Number(start, 3)));
             }
             Assert.True(moved >= 3f, pairs[0][0].Output);
+            Assert.True(pairs[2][1].Saw("[screen] Mimic hunt connected", 1), pairs[2][1].Output);
             pairs[2][0].Send("show");
             Assert.True(pairs[2][0].Saw("[show] screen", 2));
             Assert.DoesNotContain("[show] mimic", pairs[2][0].Output);
