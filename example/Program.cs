@@ -99,8 +99,9 @@ public sealed class Game {
             case "press": Input.Press(Enum.Parse<KeyCode>(word[1])); break;
             case "release": Input.Release(Enum.Parse<KeyCode>(word[1])); break;
             case "tap":
-                Input.Press(Enum.Parse<KeyCode>(word[1]));
-                _tapped.Add(Enum.Parse<KeyCode>(word[1]));
+                var key = Enum.Parse<KeyCode>(word[1]);
+                Input.Press(key);
+                _tapped.Add(key);
                 break;
             case "mic": WorldManager.instance.localVoiceProvider.microphone = word[1] == "off" ? null : Float(word[1]); break;
             case "scene":
