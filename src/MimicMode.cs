@@ -141,7 +141,7 @@ public sealed class MimicMode : MonoBehaviour
         if (observe)
         {
             ObservePlayers();
-            _observeAt = now + 0.125f;
+            _observeAt = now + MovementMemory.Interval;
         }
 
         // The host only talks when remote Steam players exist. A client only talks once it has
@@ -347,7 +347,7 @@ public sealed class MimicMode : MonoBehaviour
         if (tag != _round || !_joined.ContainsKey(peer)) return;
         // Samples must be 3000 to 48000 bytes, and each player can submit at most one every half
         // second.
-        if (kind == Message.Sample && remaining is >= 3000 and <= 48000)
+        if (kind == Message.Sample && remaining is >= VoiceMemory.MinLength and <= VoiceMemory.MaxLength)
         {
             float now = Time.unscaledTime;
             if (_lastVoiceSubmission.TryGetValue(player, out float last) && now - last < 0.5f) return;
@@ -392,7 +392,7 @@ public sealed class MimicMode : MonoBehaviour
         // Rejects stale sequences, more mimics than the host can spawn, and payloads too short for
         // 28 bytes per state plus at least 3 roster bytes. _lastSequence starts at 0 and the host
         // pre-increments, so the first packet (sequence 1) passes.
-        if (sequence <= _lastSequence || count > 2 || Wire.Remaining(reader) < count * 28 + 3) return;
+        if (sequence <= _lastSequence || count > Wire.MaxMimics || Wire.Remaining(reader) < count * Wire.StateSize + 3) return;
         MimicState[] states = new MimicState[count];
         for (int i = 0; i < count; i++)
         {
@@ -482,7 +482,7 @@ public sealed class MimicMode : MonoBehaviour
         _positions.Clear();
         foreach (uint player in _alive) _positions.Add(_players[player].transform.position);
         if (!_split.Ready(_positions, now, out int modelA, out int modelB) || now < _autoAt ||
-            _mimics.Count >= 2) return;
+            _mimics.Count >= Wire.MaxMimics) return;
         // A successful spawn waits 45 to 75 s before the next one. A failed placement retries
         // after 10 s. The smoke test shows the first index is the player who split off, so the
         // mimic appears near them wearing another player's model.
@@ -495,21 +495,20 @@ public sealed class MimicMode : MonoBehaviour
         Vector3 center = anchor.transform.position + Vector3.up * 0.8f;
         float start = UnityEngine.Random.Range(0f, 360f);
         float distance = UnityEngine.Random.Range(7f, 11f);
-        // Six directions around a random heading are tried, each 7 to 11 m out. Mask -5 clears bit
-        // 2, Unity's Ignore Raycast layer.
+        // Six directions around a random heading are tried, each 7 to 11 m out.
         foreach (float offset in new[] { 0f, 45f, -45f, 90f, -90f, 180f })
         {
             Vector3 direction = Quaternion.Euler(0f, start + offset, 0f) * Vector3.forward;
             // The path must be clear, and ground must lie within 4 m below the end point. A
             // normal.y under 0.55 rejects slopes steeper than about 57 degrees.
-            if (Physics.Raycast(center, direction, distance, -5, QueryTriggerInteraction.Ignore) ||
-                !Physics.Raycast(center + distance * direction + Vector3.up, Vector3.down, out RaycastHit hit, 4f, -5, QueryTriggerInteraction.Ignore) ||
+            if (Physics.Raycast(center, direction, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ||
+                !Physics.Raycast(center + distance * direction + Vector3.up, Vector3.down, out RaycastHit hit, 4f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ||
                 hit.normal.y < 0.55f) continue;
             Vector3 position = hit.point + Vector3.up * 0.05f;
             // Rejects spots where a standing body, about 0.08 m to 1.57 m above the ground, would
             // overlap geometry.
             if (Physics.CheckCapsule(position + Vector3.up * 0.42f,
-                position + Vector3.up * 1.23f, 0.34f, -5,
+                position + Vector3.up * 1.23f, 0.34f, Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore)) continue;
             // Ids start at 1 and are not reused until ResetWorld.
             uint id = ++_nextId;
@@ -658,7 +657,7 @@ public sealed class MimicMode : MonoBehaviour
             bool voiceSent = SteamChannel.Send(_smokePeer, Wire.Write(Message.Play, 7, writer =>
             {
                 writer.Write(1U);
-                writer.Write(new byte[48000]);
+                writer.Write(new byte[VoiceMemory.MaxLength]);
             }), true);
             Plugin.Instance.Log.LogInfo($"Steam loopback sends accepted: join {joinSent}, voice {voiceSent}.");
         }
@@ -764,11 +763,11 @@ public sealed class MimicMode : MonoBehaviour
             using BinaryReader reader = new(new MemoryStream(Wire.Write(Message.State, 7, writer =>
                 Wire.WriteState(writer, example))));
             if (!Wire.Read(reader, out Message packetKind, out ulong packetTag) || packetTag != 7 ||
-                packetKind != Message.State || Wire.Remaining(reader) != 28 || Wire.ReadState(reader) != example)
+                packetKind != Message.State || Wire.Remaining(reader) != Wire.StateSize || Wire.ReadState(reader) != example)
                 throw new InvalidOperationException("State packet did not round trip");
 
             // 3000 bytes is the smallest sample the host accepts.
-            byte[] raw = new byte[3000];
+            byte[] raw = new byte[VoiceMemory.MinLength];
             Array.Fill<byte>(raw, 128);
             _voice.Add(example.Model, raw);
             if (!_voice.TryPick(example.Model, out byte[] line)) throw new InvalidOperationException("Voice bank failed");
