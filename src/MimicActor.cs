@@ -14,7 +14,7 @@ internal sealed class MimicActor
     internal MimicState State => new(Id, Model, Position, _root.transform.eulerAngles.y, _bob);
 
     private readonly GameObject _root;
-    private readonly CharacterController Collider;
+    private readonly CharacterController _controller;
     private readonly AudioSource _speaker;
     private MimicAvatar _avatar;
     private PlayerCharacter _avatarSource;
@@ -35,8 +35,8 @@ internal sealed class MimicActor
         _root = new GameObject("Big Walk Mimic");
         _root.transform.SetPositionAndRotation(state.Position, Quaternion.Euler(0, state.Yaw, 0));
         _yawGoal = state.Yaw;
-        Collider = _root.AddComponent<CharacterController>();
-        Collider.height = 1.55f; Collider.radius = 0.36f; Collider.center = new Vector3(0, .8f, 0); Collider.stepOffset = .24f; Collider.slopeLimit = 50; Collider.minMoveDistance = 0;
+        _controller = _root.AddComponent<CharacterController>();
+        _controller.height = 1.55f; _controller.radius = 0.36f; _controller.center = new Vector3(0, .8f, 0); _controller.stepOffset = .24f; _controller.slopeLimit = 50; _controller.minMoveDistance = 0;
         _speaker = _root.AddComponent<AudioSource>();
         _speaker.playOnAwake = false; _speaker.spatialBlend = 1f; _speaker.minDistance = 2f; _speaker.maxDistance = 18f;
         _speaker.rolloffMode = AudioRolloffMode.Linear; _speaker.dopplerLevel = 0;
@@ -97,8 +97,8 @@ internal sealed class MimicActor
         float delta = Mathf.Min(Time.deltaTime, .05f);
         // On ground a small constant pull keeps it on slopes and steps; in the air gravity builds
         // down to -20.
-        _verticalSpeed = Collider.isGrounded ? StickDown : Mathf.Max(FallFloor, _verticalSpeed - GravityPerSecond * delta);
-        Collider.Move((velocity + Vector3.up * _verticalSpeed) * delta);
+        _verticalSpeed = _controller.isGrounded ? StickDown : Mathf.Max(FallFloor, _verticalSpeed - GravityPerSecond * delta);
+        _controller.Move((velocity + Vector3.up * _verticalSpeed) * delta);
         transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.Euler(0, _yawGoal, 0), TurnPerSecond * delta);
         _gait += delta * velocity.magnitude * 5;
         // The bob reaches its 0.055 cap at speed 2.2.

@@ -481,12 +481,12 @@ public sealed class MimicMode : MonoBehaviour
         if (!enabled) { _split.Reset(); return; }
         _positions.Clear();
         foreach (uint player in _alive) _positions.Add(_players[player].transform.position);
-        if (!_split.Ready(_positions, now, out int modelA, out int modelB) || now < _autoAt ||
+        if (!_split.Ready(_positions, now, out int anchor, out int model) || now < _autoAt ||
             _mimics.Count >= Wire.MaxMimics) return;
         // A successful spawn waits 45 to 75 s before the next one. A failed placement retries
         // after 10 s. The smoke test shows the first index is the player who split off, so the
         // mimic appears near them wearing another player's model.
-        _autoAt = now + (Spawn(_players[_alive[modelA]], _players[_alive[modelB]]) ? UnityEngine.Random.Range(45f, 75f) : 10f);
+        _autoAt = now + (Spawn(_players[_alive[anchor]], _players[_alive[model]]) ? UnityEngine.Random.Range(45f, 75f) : 10f);
     }
 
     private bool Spawn(PlayerCharacter anchor, PlayerCharacter model)

@@ -1,12 +1,11 @@
 using UnityEngine;
-using PC = PlayerCharacter;
 
 namespace BigWalk.Mimics;
 
 /// While a player is out of the hunt, their character stops updating and its rigidbody is
 /// frozen. The camera is borrowed to watch another player, and everything is restored on Exit.
 internal sealed class Spectator {
-    private PC _player;
+    private PlayerCharacter _player;
     private Camera _camera;
     private Rigidbody _body;
     private RigidbodyConstraints _constraints;
@@ -19,7 +18,7 @@ internal sealed class Spectator {
 
     internal uint Target { get; private set; }
 
-    internal void Enter(PC player, Camera? camera) {
+    internal void Enter(PlayerCharacter player, Camera? camera) {
         // Character state is captured once per character, and repeated calls with the same one
         // only update the camera.
         if (_player != player) {
