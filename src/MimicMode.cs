@@ -113,7 +113,7 @@ public sealed class MimicMode : MonoBehaviour
         if (_smokeProbeAt > 0f || _smokeChannel != null) ProbeSteam();
 
         PlayerCharacter local = WorldManager.localPlayerCharacter;
-        int scene = (int)SceneManager.GetActiveScene().handle;
+        int scene = SceneManager.GetActiveScene().handle;
         bool host = local != null && NetworkServer.active;
         // Any change of scene, local character or host role invalidates all hunt state. Clients
         // get round 0 until a Welcome arrives.
@@ -226,10 +226,8 @@ public sealed class MimicMode : MonoBehaviour
         Il2CppSystem.Collections.Generic.List<PlayerCharacter> characters = PlayerCharacter.allPlayerCharacters;
         if (characters != null)
         {
-            Il2CppSystem.Collections.Generic.List<PlayerCharacter>.Enumerator enumerator = characters.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (PlayerCharacter character in characters)
             {
-                PlayerCharacter character = enumerator.Current;
                 if (character == null || character.netId == 0 || !character.gameObject.activeInHierarchy) continue;
                 uint id = character.netId;
                 // Duplicate entries in the character list are skipped.
@@ -642,8 +640,7 @@ public sealed class MimicMode : MonoBehaviour
         if (_smokeProbeAt > 0f && now >= _smokeProbeAt)
         {
             _smokeProbeAt = 0f;
-            CSteamID self = SteamUser.GetSteamID();
-            _smokePeer = self.m_SteamID;
+            _smokePeer = SteamUser.GetSteamID().m_SteamID;
             if (_smokePeer == 0)
             {
                 Plugin.Instance.Log.LogWarning("Steam smoke probe could not obtain a local player ID.");
